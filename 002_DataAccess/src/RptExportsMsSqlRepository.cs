@@ -20,7 +20,7 @@ namespace DataAccess
 {
     /// <summary>Rpt Exports data access class for MSSQL.
     ///</summary>
-    public sealed class RptExportsMsSqlRepository : BaseDataAccessClassSQL, IDataRepository
+    public sealed partial class RptExportsMsSqlRepository : BaseDataAccessClassSQL, IDataRepository
     {
         /// <summary>Constructor to create the DAL.
         ///</summary>

@@ -1,6 +1,4 @@
 using System;
-using EFG.BOL;
-using EFG.DAL;
 using Warp10.Framework.BaseObjects;
 using System.IO;
 using System.Data;

@@ -18,7 +18,7 @@ namespace ExportFileGeneratorSvc
     /// </summary>
     public static class GlobalInfo
     {
-        private static EfgSettings m_config = new EfgSettings();
+        private static BrilavioSettings m_config = new BrilavioSettings();
         // Add Random instance
         private static Random m_random;
         private const string REGISTRY_KEY_PATH = @"Software\PELRAVIA";
@@ -42,7 +42,7 @@ namespace ExportFileGeneratorSvc
             set { m_random = value; }
         }
 
-        public static BusinessObjects.EfgSettings Config
+        public static BusinessObjects.BrilavioSettings Config
         {
             get { return m_config; }
             set { m_config = value; }
@@ -140,7 +140,7 @@ namespace ExportFileGeneratorSvc
                 WriteEventLog($"Config JSON data loaded successfully", EventLogEntryType.Information);
                 // Config is replaced before validation, so an invalid stored config still becomes
                 // the current Config even when false is returned.
-                m_config = (EfgSettings)BaseSerializers.JsonDeserialize(configString, typeof(BusinessObjects.EfgSettings))!;
+                m_config = (BrilavioSettings)BaseSerializers.JsonDeserialize(configString, typeof(BusinessObjects.BrilavioSettings))!;
 
                 if (!ValidateConfiguration()) return false;
 

@@ -44,7 +44,7 @@ namespace ExportFileGeneratorSvc
             // Load config
             if ( !GlobalInfo.LoadConfig().Result )
             {
-                GlobalInfo.Config = new EfgSettings();
+                GlobalInfo.Config = new BrilavioSettings();
             }
 
             // Handle configuration
