@@ -599,7 +599,7 @@ namespace DataAccess
                         if (m_transactionObject != null) { m_transactionObject.LastUsed = System.DateTime.Now; }
                     }
 
-                    return new BaseResult("IDataRepository.ExecuteStoredProcedureAsync", 0, "Stored Procedure Executed Successfully.");
+                    return new BaseResult("IDataRepository.ExecuteStoredProcedureAsync", 0, "Stored Procedure Executed Successfully.", tempList);
                 }
             }
             catch (Exception ex)
