@@ -1,0 +1,145 @@
+using System;
+using System.IO;
+using System.Linq;
+using System.Threading;
+using System.Threading.Tasks;
+using BusinessObjects;
+using DataAccess;
+using ExportFileGeneratorSvc;
+using NPOI.HSSF.UserModel;
+using NPOI.SS.UserModel;
+using NPOI.XSSF.UserModel;
+using Warp10.Framework.BaseObjects.DataAccess;
+using Xunit;
+
+namespace ExportFileGenerator.Tests
+{
+    /// <summary>The service's export jobs through its own code, against the SQL Server stand-in.</summary>
+    [Collection("SqlServer")]
+    public class ExportTests
+    {
+        private const string SOURCE_SQL = "SELECT 1 AS id, 'a,b' AS name UNION ALL SELECT 2, 'say \"hi\"\tthere'";
+        private readonly SqlServerFixture m_fixture;
+
+        public ExportTests(SqlServerFixture p_fixture)
+        {
+            m_fixture = p_fixture;
+        }
+
+        /// <summary>Saves a record through the repository, as a user queues one.</summary>
+        private RptExport Save(string p_database, string p_fileName, string p_fileFormat, string p_status = "N", string p_sourceSql = SOURCE_SQL)
+        {
+            m_fixture.UseDatabase(p_database);
+            RptExport export = new RptExport { createTime = DateTime.UtcNow, sourceSQL = p_sourceSql, fileName = Path.Combine(m_fixture.WorkFolder, p_fileName), fileFormat = p_fileFormat, status = p_status, XlsxUseMultipleWorksheetsIfNecessary = "Y" };
+            IDataRepository repository = new RptExportsMsSqlRepository(Warp10.Framework.Global.DefaultConnectionOptions, new BaseDataAccessOptions());
+            Assert.False(repository.SaveAsync(new[] { export }, false, CancellationToken.None, null).GetAwaiter().GetResult().IsError);
+            return export;
+        }
+
+        private static RptExport Export(RptExport p_export, CancellationToken p_token = default)
+        {
+            ExportHelper.ExportData(p_export, p_token);
+            RptExport stored = ExportHelper.GetRecord(p_export.exportId);
+            Assert.Equal(("", DateTime.MinValue), (stored.LockedBy, stored.UtcLocked));
+            return stored;
+        }
+
+        [Fact]
+        public void CsvAndTabFilesHoldTheHeaderAndQuotedFieldsAndTheRowTheirSize()
+        {
+            RptExport csv = Export(Save("Csv", "out.csv", "CSV"));
+            Assert.Equal(new[] { "id,name", "1,\"a,b\"", "2,\"say \"\"hi\"\"\tthere\"" }, File.ReadAllLines(csv.fileName));
+            Assert.Equal(("X", "Export completed successfully. Total Rows 2", (int)new FileInfo(csv.fileName).Length, "B"), (csv.status, csv.statusEx, csv.fileSize, csv.fileSizeUnit));
+            Assert.NotEqual(DateTime.MinValue, csv.statusTime);
+
+            RptExport tab = Export(Save("Csv", "out.tab", "tab"));
+            Assert.Equal(new[] { "id\tname", "1\ta,b", "2\t\"say \"\"hi\"\"\tthere\"" }, File.ReadAllLines(tab.fileName));
+            Assert.Equal(("X", (int)new FileInfo(tab.fileName).Length, "B"), (tab.status, tab.fileSize, tab.fileSizeUnit));
+        }
+
+        [Fact]
+        public void XlsxAndXlsFilesReadBackWithNpoi()
+        {
+            RptExport xlsx = Export(Save("Excel", "out.xlsx", "XLSX"));
+            Assert.Equal(("X", "Excel Export completed successfully. Exported 2 rows."), (xlsx.status, xlsx.statusEx));
+            using (FileStream stream = File.OpenRead(xlsx.fileName))
+            {
+                AssertSheet(new XSSFWorkbook(stream));
+            }
+
+            RptExport xls = Export(Save("Excel", "out.xls", "XLS"));
+            Assert.Equal(("X", "XLS Export completed successfully. Exported 2 rows.", "K"), (xls.status, xls.statusEx, xls.fileSizeUnit));
+            using (FileStream stream = File.OpenRead(xls.fileName))
+            {
+                AssertSheet(new HSSFWorkbook(stream));
+            }
+        }
+
+        private static void AssertSheet(IWorkbook p_workbook)
+        {
+            ISheet sheet = p_workbook.GetSheet("Export");
+            Assert.Equal(1, p_workbook.NumberOfSheets);
+            Assert.Equal(("id", "name"), (sheet.GetRow(0).GetCell(0).StringCellValue, sheet.GetRow(0).GetCell(1).StringCellValue));
+            Assert.True(sheet.GetRow(0).GetCell(0).CellStyle.GetFont(p_workbook).IsBold);
+            Assert.Equal((2d, "say \"hi\"\tthere"), (sheet.GetRow(2).GetCell(0).NumericCellValue, sheet.GetRow(2).GetCell(1).StringCellValue));
+            Assert.Equal(2, sheet.LastRowNum);
+        }
+
+        [Fact]
+        public void WrongExtensionFailingSqlAndCancellationEndInEAndAnUnknownFormatInX()
+        {
+            RptExport wrongExtension = Export(Save("Failures", "report.csv", "XLSX"));
+            Assert.Equal(("E", "Export file name must end with .xlsx for XLSX format."), (wrongExtension.status, wrongExtension.statusEx));
+
+            RptExport failingSql = Export(Save("Failures", "failing.csv", "CSV", p_sourceSql: "SELECT missing FROM no_such_table"));
+            Assert.Equal("E", failingSql.status);
+            Assert.StartsWith("Export failed: ", failingSql.statusEx);
+            Assert.Equal((0, ""), (failingSql.fileSize, failingSql.fileSizeUnit));
+
+            RptExport cancelled = Export(Save("Failures", "cancelled.xls", "XLS"), new CancellationToken(true));
+            Assert.Equal(("E", "Export cancelled."), (cancelled.status, cancelled.statusEx));
+
+            RptExport unknown = Export(Save("Failures", "report.pdf", "PDF"));
+            Assert.Equal(("X", "Unsupported file format specified in export record (PDF)."), (unknown.status, unknown.statusEx));
+        }
+
+        [Fact]
+        public async Task TheWorkerExportsAQueuedRecordAndLeavesItUnlocked()
+        {
+            RptExport queued = Save("Worker", "worker.csv", "CSV", "?");
+            Worker worker = new Worker();
+            await worker.StartAsync(CancellationToken.None);
+            RptExport stored = ExportHelper.GetRecord(queued.exportId);
+            for (int i = 0; i < 100 && stored.status != "X"; i++)
+            {
+                await Task.Delay(200);
+                stored = ExportHelper.GetRecord(queued.exportId);
+            }
+            await worker.StopAsync(CancellationToken.None);
+
+            Assert.Equal(("X", ""), (stored.status, stored.LockedBy));
+            Assert.Equal("id,name", File.ReadLines(queued.fileName).First());
+        }
+
+        [Fact]
+        public void FindReportLocksAQueuedRecordAndPassesOverOneLockedByAnotherServer()
+        {
+            RptExport other = Save("FindReport", "other.csv", "CSV", "");
+            using (RptExports dao = new RptExports(true))
+            {
+                Assert.False(dao.ExecuteSqlAsync($"UPDATE [tbl_RPT_Exports] SET [UtcLocked] = GETUTCDATE(), [LockedBy] = 'OTHER-SERVER' WHERE [exportId] = {other.exportId}").GetAwaiter().GetResult().IsError);
+            }
+            Assert.True(ExportHelper.FindReport().IsNew());
+
+            RptExport queued = Save("FindReport", "queued.csv", "CSV", "");
+            Assert.Equal(queued.exportId, ExportHelper.FindReport().exportId);
+            RptExport locked = ExportHelper.GetRecord(queued.exportId);
+            Assert.Equal(GlobalInfo.ServerName, locked.LockedBy);
+            Assert.NotEqual(DateTime.MinValue, locked.UtcLocked);
+
+            ExportHelper.ClearAllLocks();
+            Assert.Equal("", ExportHelper.GetRecord(queued.exportId).LockedBy);
+            Assert.Equal("OTHER-SERVER", ExportHelper.GetRecord(other.exportId).LockedBy);
+        }
+    }
+}
