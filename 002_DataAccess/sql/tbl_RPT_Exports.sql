@@ -248,8 +248,8 @@ GO
 CREATE PROCEDURE [dbo].[brilavio_PartialUpdateRptExport]
     @exportId INT,
     @ColumnName VARCHAR(100),
-    @NewValue VARCHAR(8000),
-    @ExistingValue VARCHAR(8000),
+    @NewValue VARCHAR(8000) = NULL,
+    @ExistingValue VARCHAR(8000) = NULL,
     @UpdatedByID VARCHAR(50),
     @UtcTimestamp DATETIME2 OUTPUT,
     @OriginalUtcTimestamp DATETIME2 OUTPUT

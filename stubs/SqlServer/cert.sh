@@ -9,7 +9,6 @@ here="$(cd "$(dirname "${BASH_SOURCE[0]}")" && pwd)"
 certs="$here/certs"
 crt="$certs/localhost.crt"
 key="$certs/localhost.key"
-trusted=/usr/local/share/ca-certificates/efg-sqlserver-standin-localhost.crt
 
 sudo_() { if [ "$(id -u)" = 0 ]; then "$@"; else sudo "$@"; fi; }
 
@@ -29,6 +28,8 @@ if [ ! -s "$crt" ] || [ ! -s "$key" ]; then
     chmod 600 "$key"
 fi
 
+# Named after the certificate, so that several checkouts on one machine are each trusted.
+trusted=/usr/local/share/ca-certificates/efg-sqlserver-standin-$(sha256sum "$crt" | cut -c1-16).crt
 if ! cmp -s "$crt" "$trusted" 2>/dev/null; then
     sudo_ mkdir -p "$(dirname "$trusted")"
     sudo_ cp "$crt" "$trusted"

@@ -119,14 +119,15 @@ namespace ExportFileGenerator.Tests
             {
                 new BasePartialUpdateRecord { ColumnName = "status", ExistingValue = "N", NewValue = "X" },
                 new BasePartialUpdateRecord { ColumnName = "fileName", ExistingValue = "other.csv", NewValue = "lost.csv" },
+                new BasePartialUpdateRecord { ColumnName = "statusEx", NewValue = "unchecked" },
             };
             Assert.False((await Repository.PartialUpdateRecByIdAsync(export.exportId, updates, CancellationToken.None, null)).IsError);
             Assert.Equal((0, export.UtcTimestamp), (updates[0].ErrorCode, updates[0].OriginalUtcTimestamp));
             Assert.True(updates[0].UtcTimestamp > export.UtcTimestamp);
-            Assert.Equal(-998, updates[1].ErrorCode);
+            Assert.Equal((-998, 0), (updates[1].ErrorCode, updates[2].ErrorCode));
 
             RptExport loaded = (RptExport)(await LoadAsync(export.exportId)).Data;
-            Assert.Equal(("X", "identity.csv"), (loaded.status, loaded.fileName));
+            Assert.Equal(("X", "identity.csv", "unchecked"), (loaded.status, loaded.fileName, loaded.statusEx));
         }
 
         [Fact]
