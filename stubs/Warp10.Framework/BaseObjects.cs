@@ -232,10 +232,6 @@ namespace Warp10.Framework.BaseObjects
         public bool IsWarning {
             get { return ResultType == ResultTypes.Warning; }
         }
-
-        public override string ToString() {
-            return $"{Method} {ResultCode}: {Message}";
-        }
     }
 
     public class BaseErrorMessage

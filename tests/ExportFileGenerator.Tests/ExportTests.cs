@@ -122,12 +122,12 @@ namespace ExportFileGenerator.Tests
         }
 
         [Fact]
-        public void FindReportLocksAQueuedRecordAndPassesOverOneLockedByAnotherServer()
+        public async Task FindReportLocksAQueuedRecordAndPassesOverOneLockedByAnotherServer()
         {
             RptExport other = Save("FindReport", "other.csv", "CSV", "");
             using (RptExports dao = new RptExports(true))
             {
-                Assert.False(dao.ExecuteSqlAsync($"UPDATE [tbl_RPT_Exports] SET [UtcLocked] = GETUTCDATE(), [LockedBy] = 'OTHER-SERVER' WHERE [exportId] = {other.exportId}").GetAwaiter().GetResult().IsError);
+                Assert.False((await dao.ExecuteSqlAsync($"UPDATE [tbl_RPT_Exports] SET [UtcLocked] = GETUTCDATE(), [LockedBy] = 'OTHER-SERVER' WHERE [exportId] = {other.exportId}")).IsError);
             }
             Assert.True(ExportHelper.FindReport().IsNew());
 
