@@ -49,16 +49,10 @@ namespace ExportFileGenerator.Tests
         /// <summary>A folder of the test run's own, removed at the end.</summary>
         public string WorkFolder { get; }
 
-        /// <summary>The settings that the service would load, for one database of the stand-in.</summary>
-        public BrilavioSettings Settings(string p_database, string p_password = PASSWORD)
-        {
-            return new BrilavioSettings { SqlServer = $"localhost,{m_server.Port}", DatabaseName = p_database, SqlUser = LOGIN, SqlPassword = p_password, TestPath = WorkFolder };
-        }
-
         /// <summary>Points the service at a database, as Program does after loading its settings.</summary>
         public void UseDatabase(string p_database)
         {
-            GlobalInfo.Config = Settings(p_database);
+            GlobalInfo.Config = new BrilavioSettings { SqlServer = $"localhost,{m_server.Port}", DatabaseName = p_database, SqlUser = LOGIN, SqlPassword = PASSWORD, TestPath = WorkFolder };
             Warp10.Framework.Global.DefaultConnectionOptions = new BaseConnectionOptions { ConnectionString = GlobalInfo.ConnectionString };
         }
 
