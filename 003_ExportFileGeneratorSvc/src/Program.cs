@@ -1,4 +1,5 @@
 using BusinessObjects;
+using Microsoft.Data.SqlClient;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Hosting;
 using System;
@@ -72,10 +73,15 @@ namespace ExportFileGeneratorSvc
                     GlobalInfo.Config.SqlUser = userInput;
                 }
 
-                // The current password appears on the console in plain text, and it is also in the
-                // connection string printed below.
-                Console.WriteLine("Enter SQL Password (" + GlobalInfo.Config.SqlPassword + "):");
-                userInput = Console.ReadLine()?.Trim() ?? string.Empty;
+                // The stored password is never shown, and the new one is read without echo.
+                Console.WriteLine("Enter SQL Password (" + (string.IsNullOrEmpty(GlobalInfo.Config.SqlPassword) ? "" : "********") + "):");
+                userInput = string.Empty;
+                for ( ConsoleKeyInfo key = Console.ReadKey(true); key.Key != ConsoleKey.Enter; key = Console.ReadKey(true) )
+                {
+                    userInput = key.Key == ConsoleKey.Backspace ? userInput[..Math.Max(0, userInput.Length - 1)] : userInput + key.KeyChar;
+                }
+                Console.WriteLine();
+                userInput = userInput.Trim();
                 if ( !string.IsNullOrWhiteSpace(userInput))
                 {
                     GlobalInfo.Config.SqlPassword = userInput;
@@ -90,7 +96,10 @@ namespace ExportFileGeneratorSvc
                     GlobalInfo.Config.TestPath = userInput;
                 }
 
-                Console.WriteLine("ConnectionString =  " + GlobalInfo.ConnectionString );
+                // The connection string is shown without its password.
+                SqlConnectionStringBuilder shownConnectionString = new SqlConnectionStringBuilder(GlobalInfo.ConnectionString);
+                shownConnectionString.Remove("Password");
+                Console.WriteLine("ConnectionString =  " + shownConnectionString.ConnectionString );
 
                 // Wait for key press, but use Ctrl+C to exit without saving
                 Console.WriteLine("Press any key to save or Ctrl+C to exit...");

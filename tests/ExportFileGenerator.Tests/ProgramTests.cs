@@ -5,6 +5,7 @@ using System.Linq;
 using System.Reflection;
 using System.Text;
 using System.Threading;
+using Warp10.Framework.BaseObjects;
 using Xunit;
 
 namespace ExportFileGenerator.Tests
@@ -107,16 +108,19 @@ namespace ExportFileGenerator.Tests
         {
             string testPath = Path.Combine(m_home, "out");
             string first = RunSetup(new[] { Server, Database, User, Password, testPath }, "s");
-            Assert.Contains($"Data Source={Server};Initial Catalog={Database};User ID={User};Password={Password}", first);
+            Assert.Contains($"Data Source={Server};Initial Catalog={Database};User ID={User};Encrypt=True", first);
+            Assert.DoesNotContain(Password, first);
             string saved = File.ReadAllText(SavedValue);
             Assert.DoesNotContain(Password, saved);
+            string key = File.ReadAllText(Path.Combine(m_home, ".local", "share", "Warp10", "remote-encryption.key")).Trim();
+            Assert.Contains($"\"{Password}\"", BaseCrypto.DecryptAESStringAsync(saved, key).Result);
             Assert.DoesNotContain(Server, saved);
             Assert.DoesNotContain(Database, saved);
 
             string second = RunSetup(new[] { "", "", "", "", "" }, "\u0003");
-            foreach (string shown in new[] { $"Server Name ({Server})", $"Database Name ({Database})", $"User Name ({User})", $"({testPath})" })
+            foreach (string shown in new[] { $"Server Name ({Server})", $"Database Name ({Database})", $"User Name ({User})", "Password (********)", $"({testPath})" })
                 Assert.Contains(shown, second);
-            Assert.Contains($"Data Source={Server};Initial Catalog={Database};User ID={User};Password={Password}", second);
+            Assert.DoesNotContain(Password, second);
             Assert.Contains("Exiting without saving", second);
             Assert.Equal(saved, File.ReadAllText(SavedValue));
         }
