@@ -91,6 +91,11 @@ namespace ExportFileGeneratorSvc
                                 continue;
                             }
                         }
+                        else
+                        {
+                            // No lock was taken, so the record is left for later - Try the next record
+                            continue;
+                        }
 
                         return rec;
                     }

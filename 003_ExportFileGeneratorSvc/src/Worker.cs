@@ -45,7 +45,12 @@ namespace ExportFileGeneratorSvc
                 // Check thread count before processing
                 if ( threadManager.ActiveThreads.Count >= 5 )
                 {
-                    await Task.Delay(500, stoppingToken);    // based on testing 100ms was to fast, 500ms seems better
+                    try
+                    {
+                        // Cancelling ends the wait at once; the loop then ends, joins the threads and clears the locks.
+                        await Task.Delay(500, stoppingToken);    // based on testing 100ms was to fast, 500ms seems better
+                    }
+                    catch { /* ignore */ }
                     continue;
                 }
 

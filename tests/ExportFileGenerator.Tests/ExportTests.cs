@@ -1,10 +1,13 @@
 using System;
 using System.IO;
 using System.Linq;
+using System.Net;
+using System.Net.Sockets;
 using System.Threading;
 using System.Threading.Tasks;
 using BusinessObjects;
 using DataAccess;
+using Microsoft.Data.SqlClient;
 using ExportFileGeneratorSvc;
 using NPOI.HSSF.UserModel;
 using NPOI.SS.UserModel;
@@ -121,6 +124,44 @@ namespace ExportFileGenerator.Tests
             Assert.Equal("id,name", File.ReadLines(queued.fileName).First());
         }
 
+        /// <summary>Polls without the 2 to 3 second pause, so that the worker starts its exports at once.</summary>
+        private sealed class NoPause : Random
+        {
+            public override int Next(int p_minValue, int p_maxValue) => 0;
+        }
+
+        [Fact]
+        public async Task StoppingTheWorkerWithFiveExportsRunningWaitsForThemAndClearsTheirLocks()
+        {
+            RptExport[] running = Enumerable.Range(0, 5).Select(i => Save("WorkerStop", $"running{i}.xls", "XLS", "?")).ToArray();
+            // The exports' own connections reach a server that takes them and does not answer, so all
+            // five keep running until it goes away.
+            TcpListener silent = new TcpListener(IPAddress.Loopback, 0);
+            silent.Start();
+            GlobalInfo.Config.SqlServer = $"127.0.0.1,{((IPEndPoint)silent.LocalEndpoint).Port}";
+            GlobalInfo.Random = new NoPause();
+            Worker worker = new Worker();
+            try
+            {
+                await worker.StartAsync(CancellationToken.None);
+                for (int i = 0; i < 100 && running.Any(e => ExportHelper.GetRecord(e.exportId).status != "A"); i++)
+                {
+                    await Task.Delay(50);
+                }
+                Task stopping = worker.StopAsync(CancellationToken.None);
+                Assert.NotSame(stopping, await Task.WhenAny(stopping, Task.Delay(1000)));
+                silent.Stop();
+                await stopping;
+            }
+            finally
+            {
+                GlobalInfo.Random = new Random();
+                silent.Stop();
+            }
+
+            Assert.All(running.Select(e => ExportHelper.GetRecord(e.exportId)), e => Assert.Equal(("E", ""), (e.status, e.LockedBy)));
+        }
+
         [Fact]
         public async Task FindReportLocksAQueuedRecordAndPassesOverOneLockedByAnotherServer()
         {
@@ -140,6 +181,16 @@ namespace ExportFileGenerator.Tests
             ExportHelper.ClearAllLocks();
             Assert.Equal("", ExportHelper.GetRecord(queued.exportId).LockedBy);
             Assert.Equal("OTHER-SERVER", ExportHelper.GetRecord(other.exportId).LockedBy);
+
+            // While another connection's transaction holds the table, the lock's UPDATE times out:
+            // the record is not handed out unlocked.
+            Warp10.Framework.Global.DefaultConnectionOptions.CommandTimeout = 1;
+            using (SqlConnection blocker = new SqlConnection(GlobalInfo.ConnectionString))
+            {
+                blocker.Open();
+                using SqlTransaction transaction = blocker.BeginTransaction();
+                Assert.True(ExportHelper.FindReport().IsNew());
+            }
         }
     }
 }
