@@ -400,7 +400,7 @@ namespace ExportFileGeneratorSvc
                     break;
                default:
                     // Unsupported format
-                    ClearLock(p_record.exportId, "X", $"Unsupported file format specified in export record ({p_record.fileFormat}).", 0, "", 0);
+                    ClearLock(p_record.exportId, "E", $"Unsupported file format specified in export record ({p_record.fileFormat}).", 0, "", 0);
                     break;
             }
 
@@ -611,6 +611,7 @@ namespace ExportFileGeneratorSvc
                                         {
                                             // Stop processing further data rows
                                             rowLimitReached = true;
+                                            continue;
                                         }
                                     }
 
@@ -913,20 +914,22 @@ namespace ExportFileGeneratorSvc
         {
             FileInfo fileInfo = new FileInfo(filePath);
             // The size is stored in the unit given by fileSizeUnit: "B", "K" or "M".
-            record.fileSize = (int)fileInfo.Length;
+            // The length is scaled as a long, so a file over 2 GB does not overflow the int size.
+            long fileSize = fileInfo.Length;
             record.fileSizeUnit = "B";
 
             // Scale to KB or MB if needed
-            if (record.fileSize > 2050)
+            if (fileSize > 2050)
             {
-                record.fileSize = record.fileSize / 1024;
+                fileSize = fileSize / 1024;
                 record.fileSizeUnit = "K";
             }
-            if (record.fileSize > 2050)
+            if (fileSize > 2050)
             {
-                record.fileSize = record.fileSize / 1024;
+                fileSize = fileSize / 1024;
                 record.fileSizeUnit = "M";
             }
+            record.fileSize = (int)fileSize;
         }
 
         /// <summary>

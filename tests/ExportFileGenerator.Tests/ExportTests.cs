@@ -89,7 +89,7 @@ namespace ExportFileGenerator.Tests
         }
 
         [Fact]
-        public void WrongExtensionFailingSqlAndCancellationEndInEAndAnUnknownFormatInX()
+        public void WrongExtensionFailingSqlCancellationAndAnUnknownFormatEndInE()
         {
             RptExport wrongExtension = Export(Save("Failures", "report.csv", "XLSX"));
             Assert.Equal(("E", "Export file name must end with .xlsx for XLSX format."), (wrongExtension.status, wrongExtension.statusEx));
@@ -103,7 +103,7 @@ namespace ExportFileGenerator.Tests
             Assert.Equal(("E", "Export cancelled."), (cancelled.status, cancelled.statusEx));
 
             RptExport unknown = Export(Save("Failures", "report.pdf", "PDF"));
-            Assert.Equal(("X", "Unsupported file format specified in export record (PDF)."), (unknown.status, unknown.statusEx));
+            Assert.Equal(("E", "Unsupported file format specified in export record (PDF)."), (unknown.status, unknown.statusEx));
         }
 
         [Fact]
