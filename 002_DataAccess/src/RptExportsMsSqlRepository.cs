@@ -255,7 +255,7 @@ namespace DataAccess
                     errorMessage = "Rpt Exports Deleted.";
                     rc = 0;
                 }
-                catch (SqlException ex)
+                catch (Exception ex)
                 {
                     if (!m_useSharedTransaction)
                     {
@@ -479,7 +479,7 @@ namespace DataAccess
                     }
                 }
             }
-            catch (SqlException ex)
+            catch (Exception ex)
             {
                 if (!m_useSharedTransaction)
                 {
@@ -823,6 +823,14 @@ namespace DataAccess
                     resultObject = CreateParameterList(sqlCmd, p_cancellationToken, p_progressCallback);
                     if (resultObject.IsError)
                     {
+                        if (!m_useSharedTransaction)
+                        {
+                            await ((IDataRepository)this).RollbackTransactionAsync();
+                        }
+                        else
+                        {
+                            if (m_transactionObject != null) { m_transactionObject.LastUsed = System.DateTime.Now; }
+                        }
                         return resultObject;
                     }
                     sqlCmd.Prepare();
@@ -1295,13 +1303,17 @@ namespace DataAccess
                 {
                     if (!m_useSharedTransaction)
                     {
-                        await ((IDataRepository)this).CommitTransactionAsync();
+                        resultObject = await ((IDataRepository)this).CommitTransactionAsync();
                     }
                     else
                     {
                         if (m_transactionObject != null) { m_transactionObject.LastUsed = System.DateTime.Now; }
                     }
                 }
+            }
+            if (resultObject.IsError)
+            {
+                return resultObject;
             }
             return new BaseResult("IDataRepository.SaveAsync", 0, "Rpt Exports Saved.");
 
@@ -1726,7 +1738,8 @@ namespace DataAccess
                             return new BaseResult(-1,
                                 "Could not convert the return value (" + tempObject + ") to an integer from the stored procedure (" + sqlCmd.CommandText + ").");
                         }
-                        if (rc > 0)
+                        // As in DeleteByIdAsync, the procedure's 0 or 1 both mean the record was deleted.
+                        if (rc >= 0)
                         {
                             tempItem.DeletedState = BusinessObjects.RptExport.DeletedStates.Deleted;
                         }
@@ -1759,7 +1772,7 @@ namespace DataAccess
                             break;
 
                         default:
-                            if (rc == 1)
+                            if (rc == 0 || rc == 1)
                             {
                                 errorMessage = "Rpt Export Deleted.";
                             }
