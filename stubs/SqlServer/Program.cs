@@ -5,7 +5,7 @@
 //   dotnet run --project stubs/SqlServer -- [--port N] [--data DIR] [--login NAME] [--password PW]
 //                                           [--schema FILE] [--cert PEM] [--key PEM]
 //
-// Defaults: port 1433; data stubs/SqlServer/data and schema 002_DataAccess/sql/tbl_RPT_Exports.sql,
+// Defaults: port 1433; data stubs/SqlServer/data and schema DataAccess/sql/tbl_RPT_Exports.sql,
 // both relative to the repo root (found by walking up from the current directory to the folder that
 // holds stubs/SqlServer/SqlServer.csproj; the current directory when there is none); no login and
 // password (any login is accepted); no certificate (an in-memory self-signed one, so clients need
@@ -22,7 +22,7 @@ public static class Program
         var options = new TdsServerOptions
         {
             DataDirectory = Path.Combine(root, "stubs", "SqlServer", "data"),
-            SchemaScriptPath = Path.Combine(root, "002_DataAccess", "sql", "tbl_RPT_Exports.sql"),
+            SchemaScriptPath = Path.Combine(root, "DataAccess", "sql", "tbl_RPT_Exports.sql"),
         };
         for (int i = 0; i + 1 < p_args.Length; i += 2)
         {

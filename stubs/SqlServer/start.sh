@@ -4,7 +4,7 @@
 #   EFG_SQL_PORT      port on 127.0.0.1          (default 1433)
 #   EFG_SQL_USER      login it accepts           (default efg)
 #   EFG_SQL_PASSWORD  password of that login     (default EfgStandIn#2024)
-# Data: stubs/SqlServer/data/<database>.db (a new database gets 002_DataAccess/sql/tbl_RPT_Exports.sql).
+# Data: stubs/SqlServer/data/<database>.db (a new database gets DataAccess/sql/tbl_RPT_Exports.sql).
 # Connection string: Data Source=localhost,1433;Initial Catalog=EFG;User ID=efg;Password=EfgStandIn#2024;
 #                    Encrypt=True;TrustServerCertificate=False
 # Extra arguments are passed on to the program (e.g. --data DIR).
@@ -15,7 +15,7 @@ bash "$here/cert.sh" >/dev/null
 exec dotnet run --project "$here/SqlServer.csproj" -c Release -- \
     --port "${EFG_SQL_PORT:-1433}" \
     --data "$here/data" \
-    --schema "$root/002_DataAccess/sql/tbl_RPT_Exports.sql" \
+    --schema "$root/DataAccess/sql/tbl_RPT_Exports.sql" \
     --cert "$here/certs/localhost.crt" \
     --key "$here/certs/localhost.key" \
     --login "${EFG_SQL_USER:-efg}" \

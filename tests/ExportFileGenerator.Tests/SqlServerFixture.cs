@@ -40,7 +40,7 @@ namespace ExportFileGenerator.Tests
                 DataDirectory = Path.Combine(WorkFolder, "data"),
                 Login = LOGIN,
                 Password = PASSWORD,
-                SchemaScriptPath = Path.Combine(root, "002_DataAccess", "sql", "tbl_RPT_Exports.sql"),
+                SchemaScriptPath = Path.Combine(root, "DataAccess", "sql", "tbl_RPT_Exports.sql"),
                 CertificatePath = Path.Combine(certs, "localhost.crt"),
                 KeyPath = Path.Combine(certs, "localhost.key"),
             });
