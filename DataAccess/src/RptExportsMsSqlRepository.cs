@@ -744,8 +744,7 @@ namespace DataAccess
                 return resultObject;
             }
 
-            object mv = resultObject.Data;
-            if (mv is DataSet ds)
+            if (resultObject.Data is DataSet ds)
             {
                 if (ds.Tables.Count == 1)
                 {
@@ -1052,7 +1051,7 @@ namespace DataAccess
                             sqlCmd.Parameters["@ColumnName"].Value = item.ColumnName;
                             sqlCmd.Parameters["@NewValue"].Value = item.NewValue;
                             sqlCmd.Parameters["@ExistingValue"].Value = item.ExistingValue;
-                            sqlCmd.Parameters["@UpdatedByID"].Value = item.UpdatedByID; ;
+                            sqlCmd.Parameters["@UpdatedByID"].Value = item.UpdatedByID;
                             resultObject = await ExecuteSqlCommandAsync(sqlCmd, p_cancellationToken, p_progressCallback);
                             if (resultObject.IsError)
                             {
@@ -1848,8 +1847,8 @@ namespace DataAccess
             }
             else
             {
-                var resultObject1 = await GetTransactionAsync(Options.TransactionID);
-                if (resultObject1.IsError)
+                var resultObject = await GetTransactionAsync(Options.TransactionID);
+                if (resultObject.IsError)
                 {
                     return new BaseResult(-1, "Unable to get transaction.");
                 }
@@ -2011,7 +2010,6 @@ namespace DataAccess
             string type = "";
             int childDBTime = 0;
 
-            tempItem = new BusinessObjects.RptExport();
             tempItem.ObjectLocked = true;
             resultObject = LoadValuesInObject(tempItem, p_dataRow, null);
             if (resultObject.IsError)

@@ -168,7 +168,7 @@ namespace ExportFileGeneratorSvc
 
                     // Build the update statement
 
-                    string whereClause =
+                    string sqlUpdate =
                         $"UPDATE [tbl_RPT_Exports] " +
                         $"SET [UtcLocked] = GETUTCDATE(), " +
                         $"[UtcTimestamp] = GETUTCDATE(), " +
@@ -176,7 +176,7 @@ namespace ExportFileGeneratorSvc
                         $"WHERE [exportId] = {p_recordID} " +
                         $"AND ([LockedBy] = '' OR [LockedBy] IS NULL)";
 
-                    results = Task.Run(() => DAO.ExecuteSqlAsync(whereClause)).GetAwaiter().GetResult();
+                    results = Task.Run(() => DAO.ExecuteSqlAsync(sqlUpdate)).GetAwaiter().GetResult();
 
                     if (results.IsError)
                     {
@@ -275,9 +275,9 @@ namespace ExportFileGeneratorSvc
                     updateStatusFields += $", [UtcTimestamp] = GETUTCDATE()";
 
                     // Update the record using ExecuteSqlAsync - this assumes that all other service/applications will load the record and so check the lock flags themselves
-                    string whereClause = $"UPDATE [tbl_RPT_Exports] SET [UtcLocked] = NULL, [LockedBy] = ''{updateStatusFields} WHERE [exportId] = {p_recordID}";
+                    string sqlUpdate = $"UPDATE [tbl_RPT_Exports] SET [UtcLocked] = NULL, [LockedBy] = ''{updateStatusFields} WHERE [exportId] = {p_recordID}";
 
-                    results = Task.Run(() => DAO.ExecuteSqlAsync(whereClause)).GetAwaiter().GetResult();
+                    results = Task.Run(() => DAO.ExecuteSqlAsync(sqlUpdate)).GetAwaiter().GetResult();
 
                     if (results.IsError)
                     {
@@ -640,8 +640,7 @@ namespace ExportFileGeneratorSvc
                                 // The exported row count in this message is the fixed sheet
                                 // capacity. It is not taken from the counter.
                                 var truncationMsg = $"Data has been truncated. Total Rows: {totalRowsProcessed:N0} - Exported rows: {1048573:N0}";
-                                int truncationRowIndex = currentRowIndex;
-                                var truncationRow = currentSheet.CreateRow(truncationRowIndex);
+                                var truncationRow = currentSheet.CreateRow(currentRowIndex);
                                 var truncationCell = truncationRow.CreateCell(0);
                                 truncationCell.SetCellValue(truncationMsg);
 
@@ -862,8 +861,7 @@ namespace ExportFileGeneratorSvc
                             if (rowLimitReached)
                             {
                                 var truncationMsg = $"Data has been truncated. Total Rows: {totalRowsProcessed:N0} -  Exported rows: {65533:N0}";
-                                int truncationRowIndex = currentRowIndex;
-                                var truncationRow = sheet.CreateRow(truncationRowIndex);
+                                var truncationRow = sheet.CreateRow(currentRowIndex);
                                 var truncationCell = truncationRow.CreateCell(0);
                                 truncationCell.SetCellValue(truncationMsg);
 

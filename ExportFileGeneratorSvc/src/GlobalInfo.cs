@@ -129,8 +129,8 @@ namespace ExportFileGeneratorSvc
 
                 // The same remote key must be used by SaveConfig, or a saved value can no longer
                 // be decrypted.
-                string? asKey = RemoteService.GetRemoteEncryptionKey();
-                string? configString = await BaseCrypto.DecryptAESStringAsync(encryptedConfig, asKey);
+                string? encryptionKey = RemoteService.GetRemoteEncryptionKey();
+                string? configString = await BaseCrypto.DecryptAESStringAsync(encryptedConfig, encryptionKey);
                 if (string.IsNullOrEmpty(configString))
                 {
                     WriteEventLog("Failed to decrypt configuration", EventLogEntryType.Error);
@@ -224,7 +224,6 @@ namespace ExportFileGeneratorSvc
             string sApplicationName = "ExportFileGeneratorSvc";
             string sCategory = "Application";
             Version version = Assembly.GetExecutingAssembly().GetName().Version!;
-            string versionNumber = $"{version}";
             // Config is read before the try, so a null Config throws here and the error reaches
             // the caller.
             string configSettings = $"Config: SqlServer: {GlobalInfo.Config.SqlServer}, Database: {GlobalInfo.Config.DatabaseName}, User: {GlobalInfo.Config.SqlUser}, TestPath: {GlobalInfo.Config.TestPath}{Environment.NewLine}";
@@ -246,7 +245,7 @@ namespace ExportFileGeneratorSvc
                     Console.WriteLine("Failed to write to event log: " + ex.Message);
                 }
 
-                EventLog.WriteEntry(sApplicationName, $"Export File Generator v{versionNumber}{Environment.NewLine}{configSettings} - {p_message}", p_type);
+                EventLog.WriteEntry(sApplicationName, $"Export File Generator v{version}{Environment.NewLine}{configSettings} - {p_message}", p_type);
                 // The message is also echoed to the console; in service mode nobody sees it.
                 Console.WriteLine(p_message ?? "");
             }
